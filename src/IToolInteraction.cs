@@ -12,7 +12,7 @@ namespace MelsaRa.Shared.Lib.Tools
         /// <param name="kind">Art der geplanten Aktion.</param>
         /// <param name="newVersion">Bei Updates die neue Zielversion; sonst <c>null</c>.</param>
         /// <returns><c>true</c>, wenn zugestimmt wurde.</returns>
-        bool Confirm(ToolDescriptor tool, ToolPromptKind kind, System.Version? newVersion);
+        bool Confirm(ToolDescriptor tool, ToolPromptKind kind, System.Version? newVersion = null);
 
         /// <summary>Zeigt einen Fehler im Zusammenhang mit einem Tool an.</summary>
         /// <param name="tool">Betroffenes Tool.</param>

@@ -19,6 +19,9 @@ namespace MelsaRa.Shared.Lib.Tools
         LaunchFailed,
 
         /// <summary>Tool-Paket hat ungültige Signatur.</summary>
-        InvalidSignature
+        InvalidSignature,
+
+        /// <summary>Das Netzwerk ist nicht erreichbar.</summary>
+        NetworkUnavailable
     }
 }

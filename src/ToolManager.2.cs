@@ -183,7 +183,7 @@ namespace MelsaRa.Shared.Lib.Tools
                 || errorOrNull == ToolErrorKind.NetworkUnavailable
                 || errorOrNull == ToolErrorKind.DownloadFailed
               ? ToolState.PendingOffline
-              : ToolState.NotInstalled),
+              : ToolState.NotPresent),
           LastError = errorOrNull
         };
 
@@ -542,7 +542,7 @@ namespace MelsaRa.Shared.Lib.Tools
       if (requireNewerThan != null && !manifest.IsNewerThan(requireNewerThan))
       {
         Log?.Info("Tools: recorded update for {0} is stale - feed offers {1}", tool.Id, manifest.Version);
-        SharedToolsRegistry.SetUpdateCheck(tool.Id, DateTime.UtcNow, offeredVersion: null);
+        SharedToolsRegistry.SetUpdateCheck(tool.Id, DateTime.UtcNow, newVersionAvailable: null);
         RaiseStateChanged(tool);
         return null;
       }
@@ -561,8 +561,8 @@ namespace MelsaRa.Shared.Lib.Tools
           return null;
         }
 
-        // Only an application package is installed over the existing executable.
-        var swap = manifest.Style == ToolPackagingStyle.Application ? installedExecutable : null;
+        // Only a portable package is installed over the existing executable.
+        var swap = manifest.Style == ToolPackagingStyle.Portable ? installedExecutable : null;
 
         var installed = await ToolInstaller.InstallAsync(tool, manifest, package, package_path, swap, _context, CancellationToken.None);
         if (installed == null)
@@ -580,7 +580,7 @@ namespace MelsaRa.Shared.Lib.Tools
         // handlers read the new install.
         SharedToolsRegistry.RegisterInstallation(tool.Id, origin, Path.GetDirectoryName(installed), manifest.Version);
         EnsureClientRegistered(tool);
-        SharedToolsRegistry.SetUpdateCheck(tool.Id, DateTime.UtcNow, offeredVersion: null);
+        SharedToolsRegistry.SetUpdateCheck(tool.Id, DateTime.UtcNow, newVersionAvailable: null);
         Invalidate(tool);
         _lastError.TryRemove(tool.Id, out _);
         return installed;

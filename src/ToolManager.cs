@@ -30,7 +30,7 @@ public sealed class ToolStatus
 	public ToolErrorKind?LastError { get; init; }
 
 	/// <summary>True if a download or installation is running right now.</summary>
-	public bool IsBusy => State is ToolState.Downloading or ToolState.Installing;
+	public bool IsBusy => State is ToolState.Installing or ToolState.Updating;
 }
 
 /// <summary>The arguments of the state change notification.</summary>

@@ -28,5 +28,8 @@ namespace MelsaRa.Shared.Lib.Tools
 
         /// <summary>Das lokal installierte Tool ist nicht mehr im Deployment enthalten (entfernt).</summary>
         Invalid,
+
+        /// <summary>Das Tool ist nicht installiert und konnte zuletzt nicht online bezogen werden; ein erneuter Versuch ist möglich.</summary>
+        PendingOffline,
     }
 }
