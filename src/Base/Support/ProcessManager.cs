@@ -2,6 +2,7 @@ namespace MelsaRa.Shared.Lib.Base.Support;
 
 using System;
 using System.Diagnostics;
+using System.IO;
 
 using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 
@@ -23,7 +24,8 @@ public static class ProcessManager
 	{
 		try
 		{
-			return Process.Start(new ProcessStartInfo(path)
+			// A relative path means the current directory's file, not the working directory's.
+			return Process.Start(new ProcessStartInfo(Path.GetFullPath(path))
 			{
 				UseShellExecute = false,
 				WorkingDirectory = parameters.WorkingDirectory ?? Environment.CurrentDirectory
