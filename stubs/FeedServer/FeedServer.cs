@@ -134,9 +134,7 @@ public sealed class FeedServer : IDisposable
 		}
 
 		var files = Directory.GetDirectories(release.Folder)
-			.Select(architecture => Directory.GetFiles(architecture).OrderBy(file => file).FirstOrDefault())
-			.Where(file => file != null)
-			.Select(file => file!)
+			.SelectMany(architecture => Directory.GetFiles(architecture).OrderBy(file => file).Take(1))
 			.ToList();
 		var style = files.Any(file => file.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)) ? "msi" : "portable";
 		var xml = new StringBuilder($"<manifest version=\"{release.Version}\" style=\"{style}\">");
