@@ -12,14 +12,14 @@ public class SharedToolsRegistryTests
 		var toolId = "Tool-" + Guid.NewGuid().ToString("N");
 		var checkedUtc = new DateTime(2026, 12, 1, 8, 30, 0, DateTimeKind.Utc);
 
-		SharedToolsRegistry.RegisterInstallation(toolId, ToolOrigin.Standalone, "/opt/tool", new Version(1, 2, 3, 4));
+		SharedToolsRegistry.RegisterInstallation(toolId, ToolOrigin.Standalone, @"C:\Tools\Tool", new Version(1, 2, 3, 4));
 		SharedToolsRegistry.RegisterClient(toolId, "host-a", "Host A", new Version(5, 6), "user.xml");
 		SharedToolsRegistry.SetUpdateCheck(toolId, checkedUtc, new Version(1, 3));
 
 		var state = SharedToolsRegistry.TryRead(toolId)!;
 
 		Assert.Equal(ToolOrigin.Standalone, state.Origin);
-		Assert.Equal("/opt/tool", state.InstallPath);
+		Assert.Equal(@"C:\Tools\Tool", state.InstallPath);
 		Assert.Equal(new Version(1, 2, 3, 4), state.InstalledVersion);
 		Assert.False(state.UserRemoved);
 		Assert.Equal(checkedUtc, state.LastCheckUtc);
@@ -34,8 +34,8 @@ public class SharedToolsRegistryTests
 	{
 		var managed = "Tool-" + Guid.NewGuid().ToString("N");
 		var standalone = "Tool-" + Guid.NewGuid().ToString("N");
-		SharedToolsRegistry.RegisterInstallation(managed, ToolOrigin.Managed, "/opt/managed", null);
-		SharedToolsRegistry.RegisterInstallation(standalone, ToolOrigin.Standalone, "/opt/standalone", null);
+		SharedToolsRegistry.RegisterInstallation(managed, ToolOrigin.Managed, @"C:\Tools\Managed", null);
+		SharedToolsRegistry.RegisterInstallation(standalone, ToolOrigin.Standalone, @"C:\Tools\Standalone", null);
 
 		foreach (var toolId in new[] { managed, standalone })
 		{
