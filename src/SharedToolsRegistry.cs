@@ -147,6 +147,13 @@ public static class SharedToolsRegistry
 	/// <returns>True if it was the last managed client gone, so the installation can be removed.</returns>
 	public static bool UnregisterClient(string toolId, string hostId)
 	{
+		// An absent registration stays absent (TryWrite would create the tool key), and no client
+		// of it is gone.
+		if (TryRead(toolId) == null)
+		{
+			return false;
+		}
+
 		// Stays false if the write fails, so a registry error never leads a caller to remove the
 		// installation.
 		bool lastManagedClientGone = false;

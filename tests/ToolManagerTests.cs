@@ -71,10 +71,13 @@ public class ToolManagerTests : IDisposable
 		var manager = _host.Manager();
 		ToolState? stateAtPrompt = null;
 		_host.OnPrompt = () => stateAtPrompt = manager.GetStatus(_host.Tool.Id).State;
+		var busyWhileUpdating = false;
+		manager.StateChanged += (_, _) => busyWhileUpdating |= manager.GetStatus(_host.Tool.Id) is { State: ToolState.Updating, IsBusy: true };
 
 		Assert.True(await manager.StartAsync(_host.Tool.Id));
 		Assert.Equal([(ToolPromptKind.Repair, null)], _host.Prompts);
 		Assert.Equal(ToolState.Invalid, stateAtPrompt);
+		Assert.True(busyWhileUpdating);
 		Assert.Equal(File.ReadAllBytes(published), File.ReadAllBytes(installed));
 		TestHost.AssertLaunched(installed);
 		Assert.Equal(ToolState.Ready, manager.GetStatus(_host.Tool.Id).State);
