@@ -554,17 +554,17 @@ namespace MelsaRa.Shared.Lib.Tools
       RaiseStateChanged(tool);
       try
       {
-        var package_path = await ToolDownloader.DownloadAsync(_feed, tool, manifest, package, _context, CancellationToken.None);
-        if (package_path == null)
+        var packagePath = await ToolDownloader.DownloadAsync(_feed, tool, manifest, package, _context, CancellationToken.None);
+        if (packagePath == null)
         {
           Fail(tool, ToolErrorKind.DownloadFailed);
           return null;
         }
 
         // Only a portable package is installed over the existing executable.
-        var swap = manifest.Style == ToolPackagingStyle.Portable ? installedExecutable : null;
+        var targetExecutable = manifest.Style == ToolPackagingStyle.Portable ? installedExecutable : null;
 
-        var installed = await ToolInstaller.InstallAsync(tool, manifest, package, package_path, swap, _context, CancellationToken.None);
+        var installed = await ToolInstaller.InstallAsync(tool, manifest, package, packagePath, targetExecutable, _context, CancellationToken.None);
         if (installed == null)
         {
           Fail(tool, ToolErrorKind.InstallFailed);
