@@ -215,7 +215,7 @@ public static class SharedToolsRegistry
 	}
 
 	/// <summary>Returns true if the last check is older than the given interval (or there never was one).</summary>
-	public static bool IsCheckDue(SharedToolState?state, TimeSpan interval)
+	public static bool IsCheckDue(SharedToolState? state, TimeSpan interval)
 	{
 		// A null state or a never-checked tool is always due.
 		if (state?.LastCheckUtc == null)
@@ -244,12 +244,12 @@ public static class SharedToolsRegistry
 		}
 	}
 
-	private static Version? ParseVersion(string?value)
+	private static Version? ParseVersion(string? value)
 	{
 		return Version.TryParse(value, out var version) ? version : null;
 	}
 
-	private static DateTime? ParseTimestamp(string?value)
+	private static DateTime? ParseTimestamp(string? value)
 	{
 		// RoundtripKind keeps the UTC marker; for example "2020-01-02T03:04:05.0000000Z" parses as
 		// UTC and ToUniversalTime leaves it unchanged.

@@ -24,7 +24,7 @@ public static class ToolDiscovery
 	/// installer itself.
 	/// </summary>
 	/// <returns>The full path of the executable, or null if the tool is not installed.</returns>
-	public static string?FindExecutable(ToolDescriptor tool)
+	public static string? FindExecutable(ToolDescriptor tool)
 	{
 		// The Uninstall entry wins over the breadcrumb; the breadcrumb only covers installers
 		// whose Uninstall entry lacks a location.
@@ -57,7 +57,7 @@ public static class ToolDiscovery
 		return null;
 	}
 
-	private static string?FromUninstallKey(ToolDescriptor tool, RegistryView view)
+	private static string? FromUninstallKey(ToolDescriptor tool, RegistryView view)
 	{
 		try
 		{
@@ -100,7 +100,7 @@ public static class ToolDiscovery
 		return null;
 	}
 
-	private static string?FromBreadcrumb(ToolDescriptor tool, RegistryHive hive, RegistryView view)
+	private static string? FromBreadcrumb(ToolDescriptor tool, RegistryHive hive, RegistryView view)
 	{
 		try
 		{

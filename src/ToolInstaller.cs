@@ -59,7 +59,7 @@ public static class ToolInstaller
 	/// <param name="context">The host context.</param>
 	/// <param name="cancellationToken">Cancellation.</param>
 	/// <returns>The full path of the installed executable, or null if installation failed.</returns>
-	public static async Task<string?> InstallAsync(ToolDescriptor tool, ToolManifest manifest, ToolPackage package, string stagedPackage, string?targetExecutable, ToolHostContext context, CancellationToken cancellationToken = default)
+	public static async Task<string?> InstallAsync(ToolDescriptor tool, ToolManifest manifest, ToolPackage package, string stagedPackage, string? targetExecutable, ToolHostContext context, CancellationToken cancellationToken = default)
 	{
 		try
 		{
@@ -94,7 +94,7 @@ public static class ToolInstaller
 
 	// Copies the package over the target with the shared exchange and verifies the
 	// placed copy.
-	private static string? InstallPortable(ToolDescriptor tool, ToolManifest manifest, ToolPackage package, string stagedPackage, string?targetExecutable)
+	private static string? InstallPortable(ToolDescriptor tool, ToolManifest manifest, ToolPackage package, string stagedPackage, string? targetExecutable)
 	{
 		// Without an explicit target, the package lands in the managed directory under Program
 		// Files, which needs write access there.

@@ -24,10 +24,10 @@ public sealed class ToolStatus
 	public Version? PendingVersion { get; init; }
 
 	/// <summary>The executable path of the installed tool, if any.</summary>
-	public string?ExecutablePath { get; init; }
+	public string? ExecutablePath { get; init; }
 
 	/// <summary>The kind of the last error, if any.</summary>
-	public ToolErrorKind?LastError { get; init; }
+	public ToolErrorKind? LastError { get; init; }
 
 	/// <summary>True if a download or installation is running right now.</summary>
 	public bool IsBusy => State is ToolState.Installing or ToolState.Updating;
