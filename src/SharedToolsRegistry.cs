@@ -255,6 +255,6 @@ public static class SharedToolsRegistry
 		// UTC and ToUniversalTime leaves it unchanged.
 		return DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var timestamp)
 			? timestamp.ToUniversalTime()
-			: (DateTime?)null;
+			: null;
 	}
 }
